@@ -24,6 +24,10 @@ namespace LibLpcFlashISP
 		Reading,
 		Done,
 		Error,
+		/// <summary>
+		/// States from here on are errors; the ones before it are not.
+		/// </summary>
+		FirstErrorCode = Error,
 		ConnectionError,
 		ConnectionErrorWrongDevice,
 		ErasingError,

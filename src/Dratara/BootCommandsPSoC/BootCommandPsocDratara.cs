@@ -9,6 +9,7 @@ namespace Dratara.BootCommandsPSoC
         /// starting at 0x31.
         /// </summary>
         ResOK = 0x00,
+        SUCCESS = ResOK,
         ResErrVerify = 0x02,
         ResErrLength = 0x03,
         ResErrData = 0x04,
@@ -39,7 +40,15 @@ namespace Dratara.BootCommandsPSoC
         /// </summary>
         CmdDrataraGetSignature = 0x60,
         CmdDrataraDecryptAndProgram = 0x61,
-        CmdNone = 0xff
+        CmdNone = 0xff,
+        /// <summary>
+        /// Results raised by this library, not by a bootloader: above 0xFF, so no status byte can
+        /// equal them.
+        /// </summary>
+        CmdInvalid = 0x100,
+        CmdInvalidRcvBuffNull = 0x101,
+        CmdInvalidMessageTooSmall = 0x102,
+        CmdInvalidCheckChecksumMismatch = 0x103
     }
 
     public enum CommandCheckSumType

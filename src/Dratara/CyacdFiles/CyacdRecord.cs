@@ -86,12 +86,12 @@ namespace Dratara.CyacdFiles
                     tempByte = Byte.Parse(cyacdRecordStr.Substring(1 + index * 2, 2), System.Globalization.NumberStyles.HexNumber);
 
                     int_byte[index] = tempByte;
+                    checksum += tempByte;
                     index++;
                 } while (index < (cyacdRecordStr.Length - 1) / 2);
 
 
-                // checksum is never accumulated in this constructor, so this branch is not
-                // reached.
+                // All record bytes, the checksum included, add up to zero mod 256.
                 if (checksum != 0)
                 {
                     throw new CyacdRecordException("cyacdRecord Checksum Error");

@@ -675,21 +675,20 @@ namespace Dratara.LPCMem
                 // Vector checksum, table entires 0-6
                 //-----------------------------------------------------------------------------
                 Int32 vectorChecksum = 0;
-                // The checksum covers words 0 to 6 of the image, read little-endian from offset 0
-                // of the buffer. It is negated and stored in word 7, so the eight words sum to 0
+                // The checksum covers words 0 to 6 of the image, read little-endian from
+                // memProgStart. It is negated and stored in word 7, so the eight words sum to 0
                 // modulo 2^32. For example, if words 0 to 6 sum to 0x00001234, word 7 becomes
                 // 0xFFFFEDCC. Int32 addition wraps, so overflow does no harm here.
                 for (int i = 0; i < 7; i++)
                 {
-                    vectorChecksum += (Int32)(this._internalData[(i * 4)] |
-                                              this._internalData[(i * 4) + 1] << 8 |
-                                              this._internalData[(i * 4) + 2] << 16 |
-                                              this._internalData[(i * 4) + 3] << 24);
+                    vectorChecksum += (Int32)(this._internalData[memProgStart + (i * 4)] |
+                                              this._internalData[memProgStart + (i * 4) + 1] << 8 |
+                                              this._internalData[memProgStart + (i * 4) + 2] << 16 |
+                                              this._internalData[memProgStart + (i * 4) + 3] << 24);
                 }
                 vectorChecksum = 0 - vectorChecksum;
 
-                // The checksum is written at memProgStart + 28, little-endian, so the sum is only
-                // zero when the image starts at address 0.
+                // The checksum is written at memProgStart + 28, little-endian.
                 this._internalData[(int)memProgStart + 28 + 0] = (byte)(vectorChecksum >> 0);
                 this._internalData[(int)memProgStart + 28 + 1] = (byte)(vectorChecksum >> 8);
                 this._internalData[(int)memProgStart + 28 + 2] = (byte)(vectorChecksum >> 16);

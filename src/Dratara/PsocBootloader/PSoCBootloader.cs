@@ -2,15 +2,6 @@ using System;
 
 namespace Dratara.PsocBootloader
 {
-	// Type of answer of the actual command send to and from target 
-    public enum DrataraPsocBootloadAnswerType
-    {
-        None,               // No answer / Unknown
-        Error,              // Error
-        Timeout,            // All answer timeouted
-        Ok          	    // No error, command is ok
-    }
-	    
 	// Programming states. The progressUpdate function can be used to get the current state and progress.
     public enum PSoCUpdateState
     {     
