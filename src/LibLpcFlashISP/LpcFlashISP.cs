@@ -481,6 +481,9 @@ namespace LibLpcFlashISP
         /// </summary>
         private void Start(LpcFlashIspProgressUpdate progressUpdate)
         {
+            // A run reports its final state before its worker returns; while that worker runs,
+            // setting _run again would let it go on over the new job list beside the new worker.
+            _worker?.Join(2000);
             _progressUpdate = progressUpdate;
             _worker = new Thread(IspMachine);
             // A background thread does not keep the process alive while a job is running.
@@ -777,6 +780,8 @@ namespace LibLpcFlashISP
                                 ispAnswer = IspCheckCompatibility();
                                 if (ispAnswer.Type != IspAnswerType.CMD_SUCCESS)
                                 {
+                                    // A chip the image does not fit ends the run as a wrong ID does.
+                                    _state = (ispAnswer.Type == IspAnswerType.WRONG_DEVICE_ID) ? LpcFlashISPState.ConnectionErrorWrongDevice : LpcFlashISPState.ConnectionError;
                                     ispError = true;
                                     _run = false;
                                 }
