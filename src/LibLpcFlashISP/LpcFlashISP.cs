@@ -528,8 +528,9 @@ namespace LibLpcFlashISP
         }
 
         /// <summary>
-        /// Builds the job list in device order: connect (plus a compatibility check except on the
-        /// 17 path), bridge jobs, erase, program, optional verify, disconnect. Erase comes before
+        /// Builds the job list in device order: connect (plus a compatibility check of the LPC
+        /// image except on the 17 path), bridge jobs, erase, program, optional verify, bridge
+        /// shut-down, disconnect. Erase comes before
         /// programming because flash must be erased before it is written. The list is both stored
         /// in _programmingChunks and returned.
         /// </summary>
@@ -602,7 +603,11 @@ namespace LibLpcFlashISP
                         {
                             _programmingChunks.Add(new IspChunkGlobal(IspJob.Connect, 1, 0, null));
                         }
-                        _programmingChunks.Add(new IspChunkGlobal(IspJob.CheckCompatibility, 1, 0, null));
+                        // The check reads the LPC image; a run without one has nothing to check.
+                        if (lpcJobs)
+                        {
+                            _programmingChunks.Add(new IspChunkGlobal(IspJob.CheckCompatibility, 1, 0, null));
+                        }
                     }
                 }
 
@@ -622,7 +627,6 @@ namespace LibLpcFlashISP
                     {
                         _programmingChunks.Add(new IspChunkI2cBridge(IspJob.ExecuteI2cBridge, (uint)i2cBridgeCommands.Count, i, i2cBridgeCommands[(int)i]));
                     }
-                    _programmingChunks.Add(new IspChunkI2cBridge(IspJob.DeinitI2cBridge, 1, 0, null));
                 }
 
                 if (lpcJobs == true)
@@ -644,6 +648,13 @@ namespace LibLpcFlashISP
                             _programmingChunks.Add(new IspChunkLpcMem(IspJob.VerifyChunk, (uint)lpcMemoryChunks.Count, i, lpcMemoryChunks[(int)i]));
                         }
                     }
+                }
+
+                // The bridge's Deinit disconnects, so it comes after the LPC jobs; the bridge's
+                // RAM area does not overlap the LPC's buffers.
+                if (bridgeJobs == true)
+                {
+                    _programmingChunks.Add(new IspChunkI2cBridge(IspJob.DeinitI2cBridge, 1, 0, null));
                 }
 
                 if (someJobs == true)

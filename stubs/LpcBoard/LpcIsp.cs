@@ -36,6 +36,10 @@ namespace LpcBoard
         private readonly StringBuilder _line = new StringBuilder();
         private bool _autobaud = true;
         private bool _echo = true;
+        /// <summary>
+        /// Set by the CYBTLDR line: the bridge firmware runs, and it never echoes.
+        /// </summary>
+        private bool _bridgeFirmware;
         private int _handshake;
         private bool _unlocked;
         private int _prepStart = -1;
@@ -92,6 +96,7 @@ namespace LpcBoard
                 // The LPC1317 that already runs the bridge firmware.
                 _autobaud = false;
                 _echo = false;
+                _bridgeFirmware = true;
                 _handshake = 0;
                 _mode = Mode.Command;
                 Reply(line);
@@ -165,7 +170,7 @@ namespace LpcBoard
             switch (p[0])
             {
                 case "A":
-                    _echo = a[0] == 1;
+                    _echo = a[0] == 1 && !_bridgeFirmware;
                     Reply(0);
                     break;
                 case "U":

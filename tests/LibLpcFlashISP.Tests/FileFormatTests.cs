@@ -13,20 +13,8 @@ namespace LibLpcFlashISP.Tests
     /// <summary>
     /// The file formats and catalogues the serial jobs read their input from.
     /// </summary>
-    public class FileFormatTests : IDisposable
+    public class FileFormatTests : JobTests
     {
-        private readonly DirectoryInfo _dir = Directory.CreateTempSubdirectory("lpcfmt");
-
-        public void Dispose()
-        {
-            _dir.Delete(true);
-        }
-
-        private FileInfo TempFile(string name)
-        {
-            return new FileInfo(Path.Combine(_dir.FullName, name));
-        }
-
         [Fact]
         public void IntelHexAcrossA64KiBBoundaryReadsBackTheSame()
         {

@@ -12,70 +12,12 @@ namespace LibLpcFlashISP.Tests
     /// <summary>
     /// The LPC jobs of LpcFlashISP as a caller runs them, each on its own board stand-in.
     /// </summary>
-    public class LpcFlashIspTests : IDisposable
+    public class LpcFlashIspTests : JobTests
     {
-        private readonly DirectoryInfo _dir = Directory.CreateTempSubdirectory("lpcjobs");
-        private readonly List<LpcFlashISPState> _states = new List<LpcFlashISPState>();
-        private readonly ManualResetEventSlim _ended = new ManualResetEventSlim();
-
-        public void Dispose()
-        {
-            _dir.Delete(true);
-        }
-
-        internal static byte[] Image(int length, int seed)
-        {
-            return Enumerable.Range(0, length).Select(i => (byte)(i * 13 + seed)).ToArray();
-        }
-
-        internal FileInfo HexFile(string name, uint start, byte[] data)
-        {
-            var file = new FileInfo(Path.Combine(_dir.FullName, name));
-            new iHexFile(start, data).save(file);
-            return file;
-        }
-
-        /// <summary>
-        /// The progress callback: records each state, and signals the end of a run. A run reports
-        /// its final state twice, so only a final state after a working one counts.
-        /// </summary>
-        internal void Progress(uint progress, uint stateProgress, LpcFlashISPState state)
-        {
-            lock (_states)
-            {
-                bool running = _states.Count > 0 && !Final(_states.Last());
-                _states.Add(state);
-                if (running && Final(state))
-                {
-                    _ended.Set();
-                }
-            }
-        }
-
-        private static bool Final(LpcFlashISPState state)
-        {
-            return state == LpcFlashISPState.Done || state >= LpcFlashISPState.FirstErrorCode;
-        }
-
-        internal LpcFlashISPState WaitForEnd()
-        {
-            Assert.True(_ended.Wait(TimeSpan.FromSeconds(120)), "the run did not end");
-            _ended.Reset();
-            lock (_states)
-            {
-                return _states.Last();
-            }
-        }
-
-        private static byte[] ImageOf(FileInfo hex, string device)
-        {
-            return new LpcMem(new iHexFile(hex), new LpcDevices(true).FindDevice(device)).GetMemData();
-        }
-
         [Fact]
         public void InitIspResults()
         {
-            var xml = new FileInfo(Path.Combine(_dir.FullName, "devices.xml"));
+            var xml = TempFile("devices.xml");
             var defs = new LpcDevices();
             defs.Devices.Add(new LpcDevice("LPC9999", 0x8000, 8, new List<uint> { 0x3D00002B }, new LpcDeviceProgrammingType(true)));
             defs.Save(xml.FullName);
@@ -88,8 +30,8 @@ namespace LibLpcFlashISP.Tests
                 isp.DeinitIsp();
                 Assert.Equal(LpcFlashISPInitResult.Ok, isp.InitIsp("LPC1343", board.Port));
                 isp.DeinitIsp();
-                Assert.Equal(LpcFlashISPInitResult.ComIsUnavailable, isp.InitIsp("LPC1343", Path.Combine(_dir.FullName, "no-tty")));
-                Assert.Equal(LpcFlashISPInitResult.DeviceDefinitionsNotFound, isp.InitIsp("LPC1343", board.Port, 9600, new FileInfo(Path.Combine(_dir.FullName, "none.xml"))));
+                Assert.Equal(LpcFlashISPInitResult.ComIsUnavailable, isp.InitIsp("LPC1343", TempFile("no-tty").FullName));
+                Assert.Equal(LpcFlashISPInitResult.DeviceDefinitionsNotFound, isp.InitIsp("LPC1343", board.Port, 9600, TempFile("none.xml")));
             }
         }
 
@@ -121,7 +63,7 @@ namespace LibLpcFlashISP.Tests
 
                 isp.StartReading(Progress);
                 Assert.Equal(LpcFlashISPState.Done, WaitForEnd());
-                var saved = new FileInfo(Path.Combine(_dir.FullName, "read.hex"));
+                var saved = TempFile("read.hex");
                 Assert.True(isp.SaveHexFile(saved));
                 var read = new iHexFile(saved);
                 Assert.Equal(0u, read.fileDataStart);
@@ -184,7 +126,8 @@ namespace LibLpcFlashISP.Tests
             using (var isp = new LpcFlashISP())
             {
                 isp.InitIsp("LPC1343", board.Port);
-                isp.StartProgramming(HexFile("app.hex", 0, Image(0x4000, 7)), (p, s, state) =>
+                FileInfo hex = HexFile("app.hex", 0, Image(0x4000, 7));
+                isp.StartProgramming(hex, (p, s, state) =>
                 {
                     Progress(p, s, state);
                     if (state == LpcFlashISPState.Programming)
@@ -202,7 +145,7 @@ namespace LibLpcFlashISP.Tests
                 }
                 Thread.Sleep(1500);
                 Assert.Equal(reports, _states.Count);
-                Assert.NotEqual(ImageOf(new FileInfo(Path.Combine(_dir.FullName, "app.hex")), "LPC1343").Take(0x4000), board.LpcFlash.Take(0x4000));
+                Assert.NotEqual(ImageOf(hex, "LPC1343").Take(0x4000), board.LpcFlash.Take(0x4000));
             }
         }
     }
