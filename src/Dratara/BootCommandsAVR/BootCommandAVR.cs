@@ -253,19 +253,18 @@ namespace Dratara.BootCommandsAVR
 
 		public override void parseData()
 		{
-			// Offsets index RxData from its start, which holds the echoed request header before
-			// the payload.
-			BootloaderVersion = BitConverter.ToUInt16(RxData, 0);
-            FuseBootEnd = RxData[3];
-            FuseAppEnd = RxData[4];
-            PartSize = BitConverter.ToUInt32(RxData, 5);
+			// The payload follows the 9 echoed header bytes at the start of RxData.
+			BootloaderVersion = BitConverter.ToUInt16(RxData, 9 + 0);
+            FuseBootEnd = RxData[9 + 3];
+            FuseAppEnd = RxData[9 + 4];
+            PartSize = BitConverter.ToUInt32(RxData, 9 + 5);
             // Device ID is three bytes, assembled little-endian into the low 24 bits.
-            DeviceId = (uint)(RxData[9] | RxData[10] << 8 | RxData[11]<< 16 );
-            PageSize = BitConverter.ToUInt16(RxData, 12);
+            DeviceId = (uint)(RxData[9 + 9] | RxData[9 + 10] << 8 | RxData[9 + 11]<< 16 );
+            PageSize = BitConverter.ToUInt16(RxData, 9 + 12);
 
             SerialNum = new byte[10];
-            // Ten serial number bytes start at offset 14, right after the 2-byte page size.
-            Array.Copy(RxData, 14, SerialNum, 0, 10);
+            // Ten serial number bytes start at payload offset 14, right after the 2-byte page size.
+            Array.Copy(RxData, 9 + 14, SerialNum, 0, 10);
         }
 		public override string ToString()
 		{
@@ -325,8 +324,8 @@ namespace Dratara.BootCommandsAVR
 
 		public override void parseData()
 		{
-			// The checksum is read little-endian from the first two bytes of RxData.
-			Checksum = (UInt16)((RxData[1] << 8) | RxData[0]);
+			// The checksum is read little-endian after the 9 header bytes and the result byte.
+			Checksum = (UInt16)((RxData[11] << 8) | RxData[10]);
 		}
 
 		public override string ToString()

@@ -377,7 +377,7 @@ namespace Dratara.BootCommandsPSoC
         /// Specific constructor
         /// </summary>
         /// <param name="appNumber">Applicaton 0 or 1</param>
-        public BootCommandsPSocCmdGetAppStatus(byte appNumber) : base(CommandsPSocNames.CmdGetAppStatus, new byte[] { appNumber }, (Int16)(1), (Int16)(1))
+        public BootCommandsPSocCmdGetAppStatus(byte appNumber) : base(CommandsPSocNames.CmdGetAppStatus, new byte[] { appNumber }, (Int16)(1), (Int16)(2))
         {
         }
 
@@ -387,8 +387,6 @@ namespace Dratara.BootCommandsPSoC
         public override void parseData()
         {
             ValidApp = RxData[4];
-            // RxDataSize is 1 here, but two payload bytes are read; the second comes from the
-            // checksum position of a 1-byte answer.
             ActiveApp = RxData[5];
         }
 
@@ -622,7 +620,7 @@ namespace Dratara.BootCommandsPSoC
                                                                                                                                     (byte)rowNumber,
                                                                                                                                     (byte)(rowNumber >> 8)
                                                                                                                                   }
-                                                                                                                        , 3, 0)
+                                                                                                                        , 3, 1)
         {
         }
 
