@@ -530,9 +530,8 @@ namespace LibLpcFlashISP
         /// <summary>
         /// Builds the job list in device order: connect (plus a compatibility check of the LPC
         /// image except on the 17 path), bridge jobs, erase, program, optional verify, bridge
-        /// shut-down, disconnect. Erase comes before
-        /// programming because flash must be erased before it is written. The list is both stored
-        /// in _programmingChunks and returned.
+        /// shut-down, disconnect. Erase comes before programming because flash must be erased
+        /// before it is written. The list is both stored in _programmingChunks and returned.
         /// </summary>
         private List<IspChunk> prepareProgrammingChunks(LpcMem lpcMemory, IIspI2cBridge i2cBridge, bool chekDeviceId = false, bool erraseAll = true, bool verify = true, bool bridge17 = false)
         {
@@ -1158,9 +1157,10 @@ namespace LibLpcFlashISP
             IspAnswer ispAnswer = new IspAnswer();
             try
             {
-                // A program ending past the chip's flash is reported as WRONG_DEVICE_ID. The
-                // CheckCompatibility case then clears _run, so there are no retries.
-                if (_lpcMemory.LpcProgramEnd > _nIsp.ConnectedDevice.FlashSize)
+                // A program ending past the chip's flash (LpcProgramEnd is the last address) is
+                // reported as WRONG_DEVICE_ID. The CheckCompatibility case then clears _run, so
+                // there are no retries.
+                if (_lpcMemory.LpcProgramEnd >= _nIsp.ConnectedDevice.FlashSize)
                 {
                     ispAnswer.Type = IspAnswerType.WRONG_DEVICE_ID;
                     ispAnswer.Data = "Insufficient Flash Size";

@@ -42,8 +42,8 @@ namespace LibLpcFlashISP.Tests
         }
 
         /// <summary>
-        /// The progress callback: records each state, and signals the end of a run. A run reports
-        /// its final state twice, so only a final state after a working one counts.
+        /// The progress callback: records each state, and signals the end of a run. A failed run
+        /// reports its error state twice, so only a final state after a working one counts.
         /// </summary>
         internal void Progress(uint progress, uint stateProgress, LpcFlashISPState state)
         {

@@ -112,7 +112,7 @@ namespace LibLpcFlashISP.Tests
             using (var isp = new LpcFlashISP())
             {
                 isp.InitIsp("LPC1769", board.Port);
-                isp.StartProgramming(HexFile("big.hex", 0, Image(0x9000, 6)), Progress, false);
+                isp.StartProgramming(HexFile("big.hex", 0, Image(0x8001, 6)), Progress, false);
                 Assert.Equal(LpcFlashISPState.ConnectionErrorWrongDevice, WaitForEnd());
                 Assert.All(board.LpcFlash, b => Assert.Equal(0xFF, b));
             }
