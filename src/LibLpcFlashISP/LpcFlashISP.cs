@@ -549,7 +549,9 @@ namespace LibLpcFlashISP
                 if (lpcMemory != null)
                 {
                     _lpcMemory = lpcMemory;
-                    lpcMemoryChunks = lpcMemory.GetMemChunks(_chunkSize);
+                    // Without erasing all, sectors outside the image keep what they hold, so only
+                    // the image's chunks are programmed and verified.
+                    lpcMemoryChunks = lpcMemory.GetMemChunks(_chunkSize, !erraseAll);
                     if (erraseAll)
                     {
                         // Erasing all covers sectors 0 to SectorsCount - 1 of the device

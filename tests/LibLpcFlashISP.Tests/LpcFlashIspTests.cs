@@ -83,7 +83,7 @@ namespace LibLpcFlashISP.Tests
                 byte[] before = board.LpcFlash;
 
                 FileInfo app = HexFile("app.hex", 0x2000, Image(0x300, 4));
-                isp.StartProgramming(app, Progress, true, false, false);
+                isp.StartProgramming(app, Progress, true, false);
                 Assert.Equal(LpcFlashISPState.Done, WaitForEnd());
 
                 byte[] flash = board.LpcFlash;
