@@ -48,8 +48,9 @@ namespace UUCodec
 
         public static byte[] uuDecodeLine(string sBuffer)
         {
-            // The first character holds the byte count plus 32, e.g. 'M' means 45 bytes.
-            int nBytes = (sBuffer[0] - 32);
+            // The first character holds the byte count plus 32, e.g. 'M' means 45 bytes; a
+            // backquote, like a space, means 0.
+            int nBytes = (sBuffer[0] - 32) & 63;
             if (sBuffer.Length >= (nBytes / 3 * 4 + 1))
             {
                 byte[] tmpBytes = new byte[nBytes];

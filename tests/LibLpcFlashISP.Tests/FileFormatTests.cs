@@ -29,6 +29,20 @@ namespace LibLpcFlashISP.Tests
             Assert.Equal(data, back.fileData);
         }
 
+        [Fact]
+        public void IntelHexRegionAddedBelowAnEarlierOneKeepsBoth()
+        {
+            byte[] high = Image(16, 1);
+            byte[] low = Image(16, 2);
+            var hex = new iHexFile(0x100, high);
+            hex.AddData(0, low);
+
+            Assert.Equal(0u, hex.fileDataStart);
+            Assert.Equal(0x110u, hex.fileDataSize);
+            Assert.Equal(low, hex.fileData.Take(16));
+            Assert.Equal(high, hex.fileData.Skip(0x100));
+        }
+
         [Theory]
         [InlineData(":0400000001020304F1\r\n:00000001FF\r\n")]
         [InlineData(":0400000001020304F2\r\n")]
@@ -65,6 +79,8 @@ namespace LibLpcFlashISP.Tests
             var built = new CyacdFile(new CyacdHeader(0x04C81193, 0x11, "BOARD_v2.0"));
             built.AddRecord(new CyacdRecord(0, 5, Enumerable.Repeat((byte)0x5A, 128).ToArray()));
             built.AddRecord(new CyacdRecord(0, 6, Enumerable.Range(0, 128).Select(i => (byte)i).ToArray()));
+            Assert.Equal(5u * 128, built.fileDataStart);
+            Assert.Equal(built.CyacdRecordList.SelectMany(r => r.data), built.fileData);
             var file = TempFile("built.cyacd");
             built.save(file);
 
@@ -81,6 +97,7 @@ namespace LibLpcFlashISP.Tests
             byte[] data = Enumerable.Range(0, 100).Select(i => (byte)(i * 7)).ToArray();
 
             Assert.Equal(data, CHexString.tobyte(CHexString.toCHex(data)));
+            Assert.Equal(new byte[] { 0x01, 0x2B }, CHexString.tobyte("0x01,\t0x2B"));
             Assert.Equal(data, CSUUCodec.uuDecodeBlock(CSUUCodec.uuEncodeBlock(data)));
         }
 

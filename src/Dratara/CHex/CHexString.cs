@@ -17,9 +17,9 @@ namespace Dratara.CHex
         /// <returns></returns>
         public static byte[] tobyte(string input_str)
         {
-            // Commas, spaces and line breaks act as separators, so "0x0F, 0x2B" and "0x0F 0x2B"
-            // give the same bytes, and toCHex's line breaks are read back too.
-            var HexstringArray = input_str.Split(new char[] { ',', ' ', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            // Commas, spaces, tabs and line breaks act as separators, so "0x0F, 0x2B" and
+            // "0x0F 0x2B" give the same bytes, and toCHex's line breaks are read back too.
+            var HexstringArray = input_str.Split(new char[] { ',', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
             byte[] output_Array = new byte[HexstringArray.Length];
 

@@ -64,8 +64,7 @@ namespace Dratara.CyacdFiles
                 // With 128-byte rows, array 1 row 3 gives 1*512*128 + 3*128 = 65920.
                 uint recordStartAddress = (uint)(cyacdRecord.arrayID * 512 * _flashRowSize + cyacdRecord.rowNumber * _flashRowSize);
                 // The offset is relative to the lowest record address, so the buffer begins at
-                // fileDataStart. A record added by AddRecord after loading can fall outside this
-                // range and make CopyTo throw.
+                // fileDataStart.
                 cyacdRecord.data.CopyTo(dataBytes, recordStartAddress - _dataStartAddress);
             }
 
@@ -239,7 +238,7 @@ namespace Dratara.CyacdFiles
             // fails.
             try
             {
-                streamWriter.Write(data, 0, data.Length);
+                streamWriter.Write(data);
             }
             catch (Exception e)
             {
@@ -260,6 +259,20 @@ namespace Dratara.CyacdFiles
             try
             {
                 _cyacdRecordList.AddLast(record);
+
+                // Start, end and size grow as when the file is read, with the same address formula.
+                if (_flashRowSize == 0)
+                { _flashRowSize = record.size; }
+                uint recordAddress = (uint)(record.arrayID * 512 * _flashRowSize + record.rowNumber * _flashRowSize);
+                if (_dataStartAddress > recordAddress)
+                {
+                    _dataStartAddress = recordAddress;
+                }
+                if (_dataEndAddress < recordAddress + record.size)
+                {
+                    _dataEndAddress = recordAddress + record.size;
+                }
+                _datasize = _dataEndAddress - _dataStartAddress;
             }
             catch (Exception e)
             {

@@ -81,6 +81,12 @@ namespace Dratara.CyacdFiles
                 byte tempByte = 0;
                 byte checksum = 0;
 
+                // The shortest record is the 5-byte prefix and the checksum.
+                if (int_byte.Length < 6)
+                {
+                    throw new CyacdRecordException("Wrong cyacdRecord Record");
+                }
+
                 do
                 {
                     tempByte = Byte.Parse(cyacdRecordStr.Substring(1 + index * 2, 2), System.Globalization.NumberStyles.HexNumber);
@@ -95,6 +101,11 @@ namespace Dratara.CyacdFiles
                 if (checksum != 0)
                 {
                     throw new CyacdRecordException("cyacdRecord Checksum Error");
+                }
+                // The data must be as long as the size field says.
+                if (int_byte.Length < size + 6)
+                {
+                    throw new CyacdRecordException("Wrong cyacdRecord Record");
                 }
             }
             else

@@ -293,13 +293,13 @@ namespace Dratara.IntelHex
                         {
                             _dataStartAddress = dataHighAddress + record.offset;
                         }
-                        // The size grows to cover the furthest data end measured from the start
-                        // address, and does not shrink when a record lies before the start.
-                        UInt32 temp = dataHighAddress + record.offset + record.size - _dataStartAddress;
-                        if (_datasize < temp)
+                        // The size runs from the lowest start to the furthest data end, so a
+                        // record before the start keeps the data after it.
+                        if (_dataEndAddress < dataHighAddress + record.offset + record.size)
                         {
-                            _datasize = temp;
+                            _dataEndAddress = dataHighAddress + record.offset + record.size;
                         }
+                        _datasize = _dataEndAddress - _dataStartAddress;
                         break;
                     case iHexRecord.recordType.EXTENDED_LIN_R:
                         dataHighAddress = ((uint)record.data[0] << 24) + ((uint)record.data[1] << 16);

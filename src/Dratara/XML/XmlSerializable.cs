@@ -17,9 +17,11 @@ namespace Dratara.XML
             {
                 XmlSerializer s1 = new XmlSerializer(typeof(T));
 
-                TextReader r1 = new StreamReader(FileName);
-                ReturnValue = (T)s1.Deserialize(r1);
-                r1.Close();
+                // The reader is closed even when the XML does not deserialize.
+                using (TextReader r1 = new StreamReader(FileName))
+                {
+                    ReturnValue = (T)s1.Deserialize(r1);
+                }
             }
             catch (FileNotFoundException)
             {
@@ -47,11 +49,12 @@ namespace Dratara.XML
                 n1.Add("", "");
 
                 XmlSerializer s1 = new XmlSerializer(typeof(T));
-                // An existing file is overwritten.
-                TextWriter w1 = new StreamWriter(FileName);
-
-                s1.Serialize(w1, this, n1);
-                w1.Close();
+                // An existing file is overwritten. The writer is closed even when serializing
+                // fails.
+                using (TextWriter w1 = new StreamWriter(FileName))
+                {
+                    s1.Serialize(w1, this, n1);
+                }
             }
             catch
             {
