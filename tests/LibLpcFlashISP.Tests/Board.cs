@@ -50,13 +50,29 @@ namespace LibLpcFlashISP.Tests
         public byte[] AvrFlash => File.ReadAllBytes(Path.Combine(Dump, "avr-flash.bin"));
         public string[] PsocRows => File.ReadAllLines(Path.Combine(Dump, "psoc-rows.txt"));
 
-        public void Dispose()
+        /// <summary>
+        /// Stops the stand-in where it stands: the line stays open, but nothing answers.
+        /// </summary>
+        public void Pause()
+        {
+            Process.Start("kill", "-STOP " + _socat.Id).WaitForExit();
+        }
+
+        /// <summary>
+        /// Ends the stand-in and its pseudo-terminal, as a board pulled off the line.
+        /// </summary>
+        public void Unplug()
         {
             if (!_socat.HasExited)
             {
                 _socat.Kill(true);
             }
             _socat.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            Unplug();
             _dir.Delete(true);
         }
     }

@@ -69,6 +69,27 @@ namespace LibLpcFlashISP.Tests
             }
         }
 
+        /// <summary>
+        /// The board stops answering after the first packet: with the signature check the
+        /// missing signature fails the run, without it the unanswered packets do.
+        /// </summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void APsocThatStopsAnsweringEndsInError(bool verifyType)
+        {
+            using (var board = new Board("--uart-psoc"))
+            using (var psoc = new DrataraPsocBootload(board.Port))
+            {
+                psoc.StartProgrammer(Encrypted("BOARD_v1.2"), (progress, state) =>
+                {
+                    PsocProgress(progress, state);
+                    board.Pause();
+                }, verifyType);
+                Assert.Equal(PSoCUpdateState.Error, _psocStates.Last());
+            }
+        }
+
         [Fact]
         public void PsocCommandsOneAtATime()
         {
@@ -118,6 +139,11 @@ namespace LibLpcFlashISP.Tests
                 Assert.Equal(2, Send(new BootCommandsPSocCmdVerifyRow(0, 0, metadata)).CommandResultId);
                 Assert.Equal(0, Send(new BootCommandsPSocCmdEraseRow(0, 0)).CommandResultId);
                 Assert.Single(board.PsocRows);
+                byte[] wide = Image(256, 9);
+                Assert.Equal(0, Send(new BootCommandsPSocCmdProgramRow(0, 2, wide)).CommandResultId);
+                Assert.Equal(0, Send(new BootCommandsPSocCmdVerifyRow(0, 2, wide)).CommandResultId);
+                Assert.Equal(0, Send(new BootCommandsPSocCmdDrataraDecryptAndProgram(0, 3, wide)).CommandResultId);
+                Assert.Equal(new[] { "0 2 ", "0 3 " }.Select(row => row + Convert.ToHexString(wide)), board.PsocRows.Take(2));
                 Assert.Equal(0, Send(new BootCommandsPSocCmdSync()).CommandResultId);
                 var signature = Send(new BootCommandsPSocCmdDrataraGetSignature()).Signature;
                 Assert.Equal(("BOARD", "Stand-in", (ushort)2), (signature.Type, signature.Description, signature.Version[1]));
@@ -154,6 +180,7 @@ namespace LibLpcFlashISP.Tests
                 Assert.All(board.AvrFlash, b => Assert.Equal(0xFF, b));
                 Assert.Equal(128 * 0xFF, Execute(new BootCmdCalculateChecksum(0x180, null)).Checksum);
                 Execute(new BootCmdReset());
+                Assert.Equal(256 + 9, new BootCmdWriteFlash(0, new byte[256]).GetTxRawBuff().Length);
             }
         }
     }

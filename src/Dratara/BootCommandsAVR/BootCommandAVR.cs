@@ -173,8 +173,9 @@ namespace Dratara.BootCommandsAVR
 				{
 					// Read version and reset answers carry no result byte after the header;
 					// matching the echo counts as success.
+					// An answer that stops after the echo has no result byte and reports CmdNone.
 					if (CommandId != (int) CommandsAvrNames.CmdReadVersion && CommandId != (int) CommandsAvrNames.CmdReset)
-						CommandResultId = rawData[9];
+						CommandResultId = (rawData.Length > 9) ? rawData[9] : (int) CommandsAvrNames.CmdNone;
 					else
 						CommandResultId = (int) CommandsAvrNames.ResSuccess;
 				}
@@ -284,7 +285,7 @@ namespace Dratara.BootCommandsAVR
 	public class BootCmdWriteFlash : BootCommandsAvr
 	{
 		public BootCmdWriteFlash(UInt32 address, byte[] data) :
-			base(CommandsAvrNames.CmdWriteFlash, data, (byte) data.Length, 1, address, UnlockAvrSequence.UnlockWrite, 60)
+			base(CommandsAvrNames.CmdWriteFlash, data, (Int16) data.Length, 1, address, UnlockAvrSequence.UnlockWrite, 60)
         {
         }
 

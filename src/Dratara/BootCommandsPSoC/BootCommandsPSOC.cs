@@ -461,9 +461,7 @@ namespace Dratara.BootCommandsPSoC
             byte[] TempBuffer = new byte[rawData.Length];
             rawData.CopyTo(TempBuffer, 0);
 
-            // The size is cast to byte, so payloads longer than 255 bytes are truncated in the
-            // length field.
-            BootCommandsPSocSet(CommandsPSocNames.CmdSendData, TempBuffer, (byte)TempBuffer.Length, (Int16)0, 0);
+            BootCommandsPSocSet(CommandsPSocNames.CmdSendData, TempBuffer, (Int16)TempBuffer.Length, (Int16)0, 0);
         }
 
         public override void parseData()
@@ -542,7 +540,7 @@ namespace Dratara.BootCommandsPSoC
 
 
             // The default delay is 20 for row writes.
-            BootCommandsPSocSet(CommandsPSocNames.CmdProgramRow, TempBuffer, (byte)TempBuffer.Length, (Int16)0, 20);
+            BootCommandsPSocSet(CommandsPSocNames.CmdProgramRow, TempBuffer, (Int16)TempBuffer.Length, (Int16)0, 20);
         }
 
         public override void parseData()
@@ -588,7 +586,7 @@ namespace Dratara.BootCommandsPSoC
             RawData.CopyTo(TempBuffer, 3);
 
 
-            BootCommandsPSocSet(CommandsPSocNames.CmdDrataraDecryptAndProgram, TempBuffer, (byte)TempBuffer.Length, (Int16)0, 20);
+            BootCommandsPSocSet(CommandsPSocNames.CmdDrataraDecryptAndProgram, TempBuffer, (Int16)TempBuffer.Length, (Int16)0, 20);
         }
 
         public override void parseData()
@@ -667,7 +665,7 @@ namespace Dratara.BootCommandsPSoC
             RawData.CopyTo(TempBuffer, 3);
 
 
-            BootCommandsPSocSet(CommandsPSocNames.CmdVerifyRow, TempBuffer, (byte)TempBuffer.Length, (Int16)0, 20);
+            BootCommandsPSocSet(CommandsPSocNames.CmdVerifyRow, TempBuffer, (Int16)TempBuffer.Length, (Int16)0, 20);
         }
 
         public override void parseData()

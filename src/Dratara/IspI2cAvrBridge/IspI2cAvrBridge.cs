@@ -37,7 +37,7 @@ namespace Dratara.IspI2cAvrBridge
         {
             _nIsp = nIsp;
 
-            if (avrHex != null && avrHex.Extension == ".hex")
+            if (avrHex != null && string.Equals(avrHex.Extension, ".hex", StringComparison.OrdinalIgnoreCase))
             {
                 if (avrHex.Exists)
                 {

@@ -38,7 +38,7 @@ namespace Dratara.IspI2cPSoCBridge
         {
             _nIsp = nIsp;
 
-            if (psocCodeCyacd != null && psocCodeCyacd.Extension == ".cyacd")
+            if (psocCodeCyacd != null && string.Equals(psocCodeCyacd.Extension, ".cyacd", StringComparison.OrdinalIgnoreCase))
             {
                 if (psocCodeCyacd.Exists)
                 {

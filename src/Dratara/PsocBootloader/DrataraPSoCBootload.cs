@@ -165,14 +165,14 @@ namespace Dratara.PsocBootloader
                 return answer;
             }
 
-            // A partial reply still counts as Ok; only an empty one counts as Timeout.
+            // A partial reply still counts as Ok; only an empty or failed read counts as Timeout.
             ComWriteCommand(command.GetTxRawBuff());
 
             // A negative RxDataSize means no reply is read.
             if (command.RxDataSize >= 0)
             {
                 answer.Data = ComReadCommand(command.RxSize);
-                if (answer.Data.Length == 0)
+                if ((answer.Data == null) || (answer.Data.Length == 0))
                 {
                     answer.Type = DrataraPsocBootloadAnswerType.Timeout;
                 }
@@ -262,7 +262,7 @@ namespace Dratara.PsocBootloader
 
         /// <summary>
         /// Errors from the board are reported through the progress callback. -1 is returned only
-        /// when an exception is caught.
+        /// when an exception is caught, and StartProgrammer reports it as an error.
         /// </summary>
         private int ProgramEncryptedCyacd()
         {
@@ -367,8 +367,9 @@ namespace Dratara.PsocBootloader
 
 
         /// <summary>
-        /// Blocks until programming ends; the progress callback runs on a pool thread. A null file
-        /// throws before the task starts.
+        /// Blocks until programming ends; the progress callback runs on a pool thread, except the
+        /// error for a task that failed, which comes from here. A null file throws before the task
+        /// starts.
         /// </summary>
         public void StartProgrammer(CyacdFile encryptedCyacdFile, PSoCProgrammingProgressUpdate progressUpdate, bool verifyType = true)
         {
@@ -387,6 +388,11 @@ namespace Dratara.PsocBootloader
                 {
                     programmingTask.Start();
                     programmingTask.Wait();
+                    // An exception inside programming ends it with -1, which is an error too.
+                    if (programmingTask.Result != 0)
+                    {
+                        _progressUpdate(0, PSoCUpdateState.Error);
+                    }
                 }
                 else
                 {
