@@ -229,6 +229,8 @@ namespace LibLpcFlashISP
             LpcFlashISPInitResult ret = LpcFlashISPInitResult.Error;
             try
             {
+                // A link left by an earlier InitIsp is closed first, so its port is free again.
+                DeinitIsp();
                 _com = com;
                 _comBaudRate = baudRate;
                 _state = LpcFlashISPState.Idle;
@@ -537,6 +539,9 @@ namespace LibLpcFlashISP
         {
             try
             {
+                // A start with no jobs leaves no list, so the worker does not run the previous
+                // run's jobs again.
+                _programmingChunks = null;
                 bool someJobs = false;
                 bool lpcJobs = false;
                 bool bridgeJobs = false;
@@ -675,6 +680,7 @@ namespace LibLpcFlashISP
         {
             try
             {
+                _programmingChunks = null;
                 if (lpcMemory != null)
                 {
                     _lpcMemory = lpcMemory;
@@ -715,6 +721,7 @@ namespace LibLpcFlashISP
         {
             try
             {
+                _programmingChunks = null;
                 if (lpcMemory != null)
                 {
                     _lpcMemory = lpcMemory;
@@ -756,6 +763,8 @@ namespace LibLpcFlashISP
             int jobCounter = 0;
             int rewindCounter = 0;
             int deviceRetries = 0;
+            // The failed bridge command the last rewind went back from.
+            int rewoundFrom = 0;
 
             try
             {
@@ -870,6 +879,7 @@ namespace LibLpcFlashISP
                                         // the last RepeatPoint. If no RepeatPoint has passed yet,
                                         // rewindCounter is still 0 and the run goes back to the
                                         // first chunk, the connect job.
+                                        rewoundFrom = jobCounter;
                                         jobCounter = rewindCounter;
 
                                         // Resync the Boot Loader (from last rewindCounter point)
@@ -961,13 +971,19 @@ namespace LibLpcFlashISP
                             if (ispError != true)
                             {
                                 jobCounter++;
-                                deviceRetries = 0;
+                                // Jobs run again after a rewind keep the count until the failed
+                                // bridge command passes, so one that keeps failing ends the run.
+                                if (jobCounter > rewoundFrom)
+                                {
+                                    deviceRetries = 0;
+                                }
                             }
                             else
                             {
                                 // A failing job is tried five times in all: the first four
                                 // failures raise the count from 0 to 4, and the fifth failure,
-                                // seen with 4, stops the run. Any successful job resets the count.
+                                // seen with 4, stops the run. Any successful job resets the count,
+                                // except those run again after a rewind.
                                 if (deviceRetries > 3)
                                 {
                                     deviceRetries = 0;
@@ -1018,9 +1034,14 @@ namespace LibLpcFlashISP
             }
             catch (IOException ex)
             {
+                // A port error ends the run in an error state the caller is told of.
+                _state = LpcFlashISPState.Error;
+                _progressUpdate?.Invoke(_processProgress, _stateProgress, _state);
             }
             catch (Exception ex)
             {
+                _state = LpcFlashISPState.Error;
+                _progressUpdate?.Invoke(_processProgress, _stateProgress, _state);
             }
 
         }
@@ -1110,6 +1131,9 @@ namespace LibLpcFlashISP
             }
             catch (Exception ex)
             {
+                // A connect that throws, as on a port error, fails like one that is refused.
+                _state = LpcFlashISPState.ConnectionError;
+                _run = false;
             }
             return ispAnswer;
         }
@@ -1150,6 +1174,9 @@ namespace LibLpcFlashISP
             }
             catch (Exception ex)
             {
+                // A connect that throws, as on a port error, fails like one that is refused.
+                _state = LpcFlashISPState.ConnectionError;
+                _run = false;
             }
             return ispAnswer;
         }

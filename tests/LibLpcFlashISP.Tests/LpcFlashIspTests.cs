@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Dratara.CyacdFiles;
 using Dratara.IntelHex;
 using Dratara.LPCMem;
 using Xunit;
@@ -68,6 +69,17 @@ namespace LibLpcFlashISP.Tests
                 var read = new iHexFile(saved);
                 Assert.Equal(0u, read.fileDataStart);
                 Assert.Equal(flash.Take((int)read.fileDataSize), read.fileData);
+
+                // A start with nothing to do fails; it does not run the reading again.
+                var failed = new ManualResetEventSlim();
+                isp.StartProgramming(null, null, (p, s, state) =>
+                {
+                    if (state == LpcFlashISPState.Error)
+                    {
+                        failed.Set();
+                    }
+                });
+                Assert.True(failed.Wait(TimeSpan.FromSeconds(10)));
             }
         }
 
@@ -115,6 +127,28 @@ namespace LibLpcFlashISP.Tests
                 isp.StartProgramming(HexFile("big.hex", 0, Image(0x8001, 6)), Progress, false);
                 Assert.Equal(LpcFlashISPState.ConnectionErrorWrongDevice, WaitForEnd());
                 Assert.All(board.LpcFlash, b => Assert.Equal(0xFF, b));
+            }
+        }
+
+        [Fact]
+        public void AConnectThatThrowsEndsInConnectionError()
+        {
+            var cyacd = TempFile("psoc.cyacd");
+            var psoc = new CyacdFile(new CyacdHeader(0x04C81193, 0x11, "BOARD_v1.2"));
+            psoc.AddRecord(new CyacdRecord(0, 1, Image(128, 9)));
+            psoc.save(cyacd);
+            using (var board = new Board())
+            using (var isp = new LpcFlashISP())
+            {
+                // Initialised for the 17 path, the ID check has no device definition to read.
+                isp.InitIsp("PSoCBridge17", board.Port);
+                isp.StartProgramming(null, cyacd, Progress);
+                Assert.Equal(LpcFlashISPState.ConnectionError, WaitForEnd());
+
+                // On a lost port the 17 connect throws.
+                board.Unplug();
+                isp.StartProgramming17(cyacd, Progress);
+                Assert.Equal(LpcFlashISPState.ConnectionError, WaitForEnd());
             }
         }
 

@@ -27,6 +27,7 @@ namespace LibLpcFlashISP.Tests
                 byte[] block = Enumerable.Range(0, 512).Select(i => (byte)(i * 3)).ToArray();
                 Assert.Equal(IspAnswerType.CMD_SUCCESS, isp.EraseSector(1).Type);
                 Assert.Equal(IspAnswerType.CMD_SUCCESS, isp.WriteData(1, 0x1000, block).Type);
+                Assert.NotEqual(IspAnswerType.CMD_SUCCESS, isp.WriteData(1, 0x1200, new byte[100]).Type);
                 Assert.Equal(block, isp.ReadData(0x1000, 512));
                 Assert.Equal(block, board.LpcFlash.Skip(0x1000).Take(512));
                 Assert.Equal(IspAnswerType.CMD_SUCCESS, isp.VerifyData(0x1000, block).Type);

@@ -206,8 +206,8 @@ namespace Dratara.NxpIsp
                 Array.Copy(data, i, chunk, 0, unit);
 
                 string readMsg;
-                // A "RESEND" reply sends the same chunk again, with no limit on retries. Any other
-                // reply, including "TIMEOUT", moves on to the next chunk.
+                // A "RESEND" reply sends the same chunk again, with no limit on retries. "OK" moves
+                // on to the next chunk, and any other reply, including "TIMEOUT", fails the write.
                 do
                 {
                     // The sum is a plain unsigned sum of the chunk's bytes. For example, bytes
@@ -231,6 +231,12 @@ namespace Dratara.NxpIsp
                         readMsg = ispReadLine();
                     }
                 } while (readMsg == "RESEND");
+
+                success = (readMsg == "OK");
+                if (!success)
+                {
+                    break;
+                }
             }
 
             return success;
@@ -315,7 +321,7 @@ namespace Dratara.NxpIsp
         /// <returns>return code</returns>
         private IspAnswer ispSetBaudRate(int Baud, int stop)
         {
-            var ans = ispSendCommand("P " + Baud.ToString() + " " + stop.ToString());
+            var ans = ispSendCommand("B " + Baud.ToString() + " " + stop.ToString());
             ans.Data = "";
             return ans;
         }
@@ -356,8 +362,11 @@ namespace Dratara.NxpIsp
                 if (ans.Type == IspAnswerType.CMD_SUCCESS)
                 {
                     // The uuencoded payload follows only when the device has accepted the W
-                    // command.
-                    this.writeData(data);
+                    // command; a block the device does not take fails the write.
+                    if (!this.writeData(data))
+                    {
+                        ans = new IspAnswer();
+                    }
                 }
                 ans.Data = readString;
             }
@@ -665,14 +674,21 @@ namespace Dratara.NxpIsp
 
             // Reads the length rounded up to a multiple of 4 but copies back only size bytes, so
             // size 5 reads 8 and copies 5. data must already hold at least size bytes, or
-            // Array.Copy throws.
+            // Array.Copy throws. A read that brings fewer bytes fails with the default answer.
             uint inRamDataSize = size % 4 == 0 ? size : (size / 4 + 1) * 4;
 
             byte[] ram_data = new byte[inRamDataSize];
 
             ans = ispReadMemory(address, inRamDataSize, ref ram_data);
 
-            Array.Copy(ram_data, 0, data, 0, size);
+            if (ram_data.Length >= size)
+            {
+                Array.Copy(ram_data, 0, data, 0, size);
+            }
+            else
+            {
+                ans = new IspAnswer();
+            }
 
             return ans;
         }
@@ -1084,9 +1100,9 @@ namespace Dratara.NxpIsp
         /// <returns></returns>
         public IspAnswer WriteData(uint sector, uint startAddress, byte[] data)
         {
-            IspAnswer ans = new IspAnswer(IspAnswerType.CMD_SUCCESS, "");
-            // Only lengths that are multiples of 256 go through. Otherwise CMD_SUCCESS with empty
-            // Data is returned and nothing is written.
+            IspAnswer ans = new IspAnswer();
+            // Only lengths that are multiples of 256 go through. Otherwise nothing is written and
+            // the default answer, INVALID_CODE, is returned.
             if (data.Length % 256 == 0)
             {
                 // Order matters: the data goes to the RAM buffer, the sector is prepared and the
