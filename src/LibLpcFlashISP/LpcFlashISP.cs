@@ -1032,14 +1032,10 @@ namespace LibLpcFlashISP
                     IspUpdateProgress(jobCounter, chunk);
                 }
             }
-            catch (IOException ex)
-            {
-                // A port error ends the run in an error state the caller is told of.
-                _state = LpcFlashISPState.Error;
-                _progressUpdate?.Invoke(_processProgress, _stateProgress, _state);
-            }
             catch (Exception ex)
             {
+                // An exception, such as a port error, ends the run in an error state the caller
+                // is told of.
                 _state = LpcFlashISPState.Error;
                 _progressUpdate?.Invoke(_processProgress, _stateProgress, _state);
             }

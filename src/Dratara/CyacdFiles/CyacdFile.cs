@@ -185,30 +185,7 @@ namespace Dratara.CyacdFiles
 
                     while (cyacdStreamReader.Peek() >= 0)
                     {
-                        CyacdRecord cyacdRecord = new CyacdRecord(cyacdStreamReader.ReadLine());
-                        // The row size is taken from the first record's length, and every record
-                        // address is computed with it.
-                        if (_flashRowSize == 0)
-                        { _flashRowSize = cyacdRecord.size; }
-
-                        // Same address formula as getBytes; keep the two in step or the image
-                        // offsets will not match.
-                        uint recordAddress = (uint)(cyacdRecord.arrayID * 512 * _flashRowSize + cyacdRecord.rowNumber * _flashRowSize);
-
-                        //record the lowest start address
-                        if (_dataStartAddress > recordAddress)
-                        {
-                            _dataStartAddress = recordAddress;
-                        }
-
-                        //Record the higher end address
-                        if (_dataEndAddress < recordAddress + cyacdRecord.size)
-                        {
-                            _dataEndAddress = recordAddress + cyacdRecord.size;
-                        }
-                            
-
-                        _cyacdRecordList.AddLast(cyacdRecord);
+                        AddRecord(new CyacdRecord(cyacdStreamReader.ReadLine()));
                     }
 
                     // The size runs from the lowest start to the highest end, holes included. With
@@ -258,21 +235,29 @@ namespace Dratara.CyacdFiles
         {
             try
             {
-                _cyacdRecordList.AddLast(record);
-
-                // Start, end and size grow as when the file is read, with the same address formula.
+                // The row size is taken from the first record's length, and every record
+                // address is computed with it.
                 if (_flashRowSize == 0)
                 { _flashRowSize = record.size; }
+
+                // Same address formula as getBytes; keep the two in step or the image
+                // offsets will not match.
                 uint recordAddress = (uint)(record.arrayID * 512 * _flashRowSize + record.rowNumber * _flashRowSize);
+
+                //record the lowest start address
                 if (_dataStartAddress > recordAddress)
                 {
                     _dataStartAddress = recordAddress;
                 }
+
+                //Record the higher end address
                 if (_dataEndAddress < recordAddress + record.size)
                 {
                     _dataEndAddress = recordAddress + record.size;
                 }
                 _datasize = _dataEndAddress - _dataStartAddress;
+
+                _cyacdRecordList.AddLast(record);
             }
             catch (Exception e)
             {
