@@ -257,8 +257,7 @@ namespace Dratara.NxpIsp
             // shorter result is returned as it is.
             while ((readString = ispReadLine()) != "TIMEOUT")
             {
-                Byte[] decodedBytes = new Byte[0];
-                decodedBytes = CSUUCodec.uuDecodeLine(readString);
+                Byte[] decodedBytes = CSUUCodec.uuDecodeLine(readString);
                 // Lines the codec decodes are data. A line it rejects (null) is taken as the
                 // checksum that closes the current block.
                 if (decodedBytes != null)
@@ -358,7 +357,6 @@ namespace Dratara.NxpIsp
                 (numBytes % 4) == 0)
             {
                 ans = ispSendCommand("W " + startAddress.ToString() + " " + numBytes.ToString());
-                string readString = "";
                 if (ans.Type == IspAnswerType.CMD_SUCCESS)
                 {
                     // The uuencoded payload follows only when the device has accepted the W
@@ -368,7 +366,7 @@ namespace Dratara.NxpIsp
                         ans = new IspAnswer();
                     }
                 }
-                ans.Data = readString;
+                ans.Data = "";
             }
             return ans;
         }
@@ -389,12 +387,11 @@ namespace Dratara.NxpIsp
                 (size % 4) == 0)
             {
                 ans = ispSendCommand("R " + startAddress.ToString() + " " + size.ToString());
-                string readString = "";
                 if (ans.Type == IspAnswerType.CMD_SUCCESS)
                 {
                     data = readData(size);
                 }
-                ans.Data = readString;
+                ans.Data = "";
             }
             return ans;
         }
@@ -408,8 +405,7 @@ namespace Dratara.NxpIsp
         private IspAnswer ispPrepareS(uint startS, uint endS)
         {
             IspAnswer ans = ispSendCommand("P " + startS.ToString() + " " + endS.ToString());
-            var readString = "";
-            ans.Data = readString;
+            ans.Data = "";
             return ans;
         }
 
@@ -438,8 +434,7 @@ namespace Dratara.NxpIsp
                         ans = ispSendCommand("C " + flashAddress.ToString() +
                                                     " " + ramAddress.ToString() +
                                                     " " + size.ToString());
-                        var readString = "";
-                        ans.Data = readString;
+                        ans.Data = "";
                         return ans;
                     }
                     break;
@@ -455,9 +450,7 @@ namespace Dratara.NxpIsp
         private IspAnswer ispGo(uint address)
         {
             var ans = ispSendCommand("G " + address.ToString() + " T");
-            var readString = "";
-
-            ans.Data = readString;
+            ans.Data = "";
             return ans;
         }
 
@@ -470,8 +463,7 @@ namespace Dratara.NxpIsp
         private IspAnswer ispEraseS(uint startS, uint endS)
         {
             var ans = ispSendCommand("E " + startS.ToString() + " " + endS.ToString());
-            var readString = "";
-            ans.Data = readString;
+            ans.Data = "";
             return ans;
         }
 
@@ -803,7 +795,6 @@ namespace Dratara.NxpIsp
 
         #region Synchronization
         /// <summary>
-        /// Connect_2
         /// Make sure the right software pack is loaded
         /// </summary>
         /// <param name="comBaudrate">default baud rate is 9600</param>
@@ -879,7 +870,6 @@ namespace Dratara.NxpIsp
         }
 
         /// <summary>
-        /// setIHex_(Synchronized) - Part I
         /// Put device in ISP mode and identify the connected device.
         /// </summary>
         /// <param name="partIds">accepted part IDs (null - any)</param>
@@ -1041,7 +1031,6 @@ namespace Dratara.NxpIsp
         }
 
         /// <summary>
-        /// setIHex(Synchronized) - Part II
         /// Read controllers identification numbers (UID, part ID, etc.)
         /// </summary>
         /// <returns>IspAnswer with result information on CMD_SUCCESS partId, bootloader version, UID[0..3] readed</returns>
@@ -1203,7 +1192,7 @@ namespace Dratara.NxpIsp
                     ispAnswer = readDataFromRam(0x10001000, 8, ref temp);
                 }
             }
-            return ispAnswer; ;
+            return ispAnswer;
         }
 
         /// <summary>
@@ -1238,7 +1227,7 @@ namespace Dratara.NxpIsp
                 }
             }
 
-            return ispAnswer; ;
+            return ispAnswer;
         }
         #endregion
 
