@@ -133,7 +133,7 @@ namespace Dratara.BootCommandsPSoC
                 {
                     byte[] RawData = new byte[TxDataSize + 7];
 
-                    RawData[0] = (byte)0x01;
+                    RawData[0] = (byte)CommandPsocFrameElem.FrameStart;
                     RawData[1] = (byte)CommandId;
                     // The length field is little-endian, unlike the big-endian fields in the cyacd
                     // records.
@@ -153,7 +153,7 @@ namespace Dratara.BootCommandsPSoC
                     RawData[RawData.Length - 2] = (byte)((checksum >> 8) & 0xff);
                     // Every frame ends with 0x17. InterpretRawAnswer checks for this byte at
                     // position 7+len-1.
-                    RawData[RawData.Length - 1] = (byte)0x17;
+                    RawData[RawData.Length - 1] = (byte)CommandPsocFrameElem.FrameStop;
 
                     return RawData;
                 }
@@ -212,12 +212,12 @@ namespace Dratara.BootCommandsPSoC
             if ((rawData != null) && (rawData.Length >= 7))
             {
                 //First byte
-                if (rawData.First() == 0x01)
+                if (rawData.First() == (byte)CommandPsocFrameElem.FrameStart)
                 {
                     // Reads the little-endian length from bytes 2..3, matching how GetTxRawBuff
                     // writes it.
                     System.UInt16 DataSize = System.BitConverter.ToUInt16(rawData, 2);
-                    if ((rawData.Length >= (7 + DataSize)) && (rawData[7 + DataSize - 1] == 0x17))
+                    if ((rawData.Length >= (7 + DataSize)) && (rawData[7 + DataSize - 1] == (byte)CommandPsocFrameElem.FrameStop))
                     {
                         // The received checksum is checked with the default Sum type, whatever
                         // CheckSumType is set.

@@ -34,7 +34,7 @@ namespace Dratara.IntelHex
 
             foreach (iHexRecord record in _hexRecordList)
             {
-                if (record.type == 0)
+                if (record.type == iHexRecord.recordType.DATA_R)
                 {
                     record.data.CopyTo(buff, address + record.offset - _dataStartAddress);
                 }
@@ -337,7 +337,7 @@ namespace Dratara.IntelHex
                         break;
                     }
                 }
-                if (((UInt32)record.type != 0) || (firstByteValid))
+                if ((record.type != iHexRecord.recordType.DATA_R) || (firstByteValid))
                 {
                     outStr.AppendLine(record.ToString());
                 }

@@ -141,7 +141,7 @@ namespace Dratara.IspI2cAvrBridge
                     }
                     // For the AVR bootloader a reply value of 1 is success, unlike the PSoC check
                     // for 0. A transport failure leaves 0xff and is reported as an error.
-                    if (cmdAnswer != 1)
+                    if (cmdAnswer != (int)CommandsAvrNames.ResSuccess)
                     {
                         answer = new IspAnswer(IspAnswerType.BRIDGE_COMMAND_ERROR, string.Format("AVR Boot Commad Error {0}", (CommandsAvrNames)cmdAnswer));
 

@@ -140,7 +140,7 @@ namespace Dratara.IspI2cPSoCBridge
                     }
                     // Here 0 means success. On a transport failure the preset 0xff is reported as
                     // the command error.
-                    if ((commandAnswer != 0))
+                    if ((commandAnswer != (int)CommandsPSocNames.SUCCESS))
                     {
                         answer = new IspAnswer(IspAnswerType.BRIDGE_COMMAND_ERROR, string.Format("PSoC Commad Error {0}", (CommandsPSocNames)commandAnswer));
                     }

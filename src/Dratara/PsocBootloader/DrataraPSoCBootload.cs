@@ -117,7 +117,7 @@ namespace Dratara.PsocBootloader
                 {
                     if (State == -1)
                     {
-                        if (recByte == (byte)1)
+                        if (recByte == (int)CommandPsocFrameElem.FrameStart)
                         {
                             State = 0;
                         };
@@ -133,7 +133,7 @@ namespace Dratara.PsocBootloader
                                 // Computed once, when the two length bytes have arrived.
                                 packetLen += (ushort)(bytesList[2] + (bytesList[3] << 8));
                             }
-                            if ((recByte == 23) && (packetLen == State))
+                            if ((recByte == (int)CommandPsocFrameElem.FrameStop) && (packetLen == State))
                             {
                                 break;
                             }
@@ -302,7 +302,7 @@ namespace Dratara.PsocBootloader
                             Logger.Debug("Command sent {0}", packet.ToString());
                             // Command 0x3B is accepted without checking the reply. Using up the
                             // retries does not by itself set errorDetected.
-                            if ((Ris.Type == DrataraPsocBootloadAnswerType.Ok) || ((actPackagePos == 0) && (Ris.Type == DrataraPsocBootloadAnswerType.None)) || (packet.CommandId == 0x3B)/*skip for missing answer Set Arg Command*/)
+                            if ((Ris.Type == DrataraPsocBootloadAnswerType.Ok) || ((actPackagePos == 0) && (Ris.Type == DrataraPsocBootloadAnswerType.None)) || (packet.CommandId == (int)CommandsPSocNames.CmdExitBootloader)/*skip for missing answer Set Arg Command*/)
                             {
                                 break;
                             }
@@ -311,7 +311,7 @@ namespace Dratara.PsocBootloader
                         } while (retry > 0);
 
                         //Verify App compatibility
-                        if ((packet.CommandId == 0x60) && (_verifyType))
+                        if ((packet.CommandId == (int)CommandsPSocNames.CmdDrataraGetSignature) && (_verifyType))
                         {
                             Logger.Debug("Signature verification");
 
@@ -331,7 +331,7 @@ namespace Dratara.PsocBootloader
                         }
 
                         // A nonzero result is ignored for 0x3C and 0x3B.
-                        if ((packet.CommandResultId != 0) && (packet.CommandId != 0x3C) && (packet.CommandId != 0x3B))
+                        if ((packet.CommandResultId != (int)CommandsPSocNames.SUCCESS) && (packet.CommandId != (int)CommandsPSocNames.CmdGetMetadata) && (packet.CommandId != (int)CommandsPSocNames.CmdExitBootloader))
                         {
                             Logger.Debug("Command result Error {0}", packet.CommandResultId.ToString());
                             errorDetected = true;
