@@ -90,7 +90,7 @@ namespace Dratara.BootCommandsAVR
 				// stands alone without TxData; otherwise null is returned.
 				if (CommandId != ((int) CommandsAvrNames.CmdNone)&& (
 				    (TxDataSize == 0) ||																// the TxDataSize is not set, only the command is send
-				        ((TxData != null) && ((int)TxDataSize == TxData.Length) ||						// the TxDataSize is same as the length TxData
+				        ((TxData != null) && (TxDataSize == TxData.Length) ||						// the TxDataSize is same as the length TxData
 				        ((TxData == null) && (TxDataSize > 0)))))                                       // the TxData are not set, but the TxDataSize > 0
 				{
 					// The frame is a 9-byte header (command, size, unlock word, address, all

@@ -82,7 +82,7 @@ namespace Dratara.BootCommandsPSoC
         /// <param name="rxDataSize">Rx message data array data length</param>
         /// <param name="defaultDelay">Default delay of the message</param>
         /// <param name="checkSumType">Check sum type SUM or CRC</param>
-        protected void BootCommandsPSocSet(CommandsPSocNames commandName, byte[] txData, Int16 txDataSize, Int16 rxDataSize, int defaultDelay = (int)(0), CommandCheckSumType checkSumType = CommandCheckSumType.Sum)
+        protected void BootCommandsPSocSet(CommandsPSocNames commandName, byte[] txData, Int16 txDataSize, Int16 rxDataSize, int defaultDelay = 0, CommandCheckSumType checkSumType = CommandCheckSumType.Sum)
         {
             CheckSumType = checkSumType;
             CommandId = (int)(commandName);
@@ -113,7 +113,7 @@ namespace Dratara.BootCommandsPSoC
         /// <param name="rxDataSize">Rx message data array data length</param>
         /// <param name="defaultDelay">Default delay of the message</param>
         /// <param name="checkSumType">Check sum type SUM or CRC</param>
-        public BootCommandsPSoc(CommandsPSocNames commandName, byte[] txData, Int16 txDataSize, Int16 rxDataSize, int defaultDelay = (int)(0), CommandCheckSumType checkSumType = CommandCheckSumType.Sum)
+        public BootCommandsPSoc(CommandsPSocNames commandName, byte[] txData, Int16 txDataSize, Int16 rxDataSize, int defaultDelay = 0, CommandCheckSumType checkSumType = CommandCheckSumType.Sum)
         {
             BootCommandsPSocSet(commandName, txData, txDataSize, rxDataSize, defaultDelay, checkSumType);
         }
@@ -321,7 +321,7 @@ namespace Dratara.BootCommandsPSoC
         /// <summary>
         /// Specific constructor 
         /// </summary>
-        public BootCommandsPSocCmdVerifyChecksum():base(CommandsPSocNames.CmdVerifyChecksum, (byte[])null, (Int16)(0), (Int16)(1))
+        public BootCommandsPSocCmdVerifyChecksum():base(CommandsPSocNames.CmdVerifyChecksum, null, 0, 1)
         {
         }
         /// <summary>
@@ -349,7 +349,7 @@ namespace Dratara.BootCommandsPSoC
         /// Specific constructor
         /// </summary>
         /// <param name="flashId">1 byte that corresponds to the flash Id we are getting this data</param>
-        public BootCommandsPSocCmdGetFlashSize(byte flashId) : base(CommandsPSocNames.CmdGetFlashSize, new byte[] { flashId }, (Int16)(1), (Int16)(4))
+        public BootCommandsPSocCmdGetFlashSize(byte flashId) : base(CommandsPSocNames.CmdGetFlashSize, new byte[] { flashId }, 1, 4)
         {
 
         }
@@ -377,7 +377,7 @@ namespace Dratara.BootCommandsPSoC
         /// Specific constructor
         /// </summary>
         /// <param name="appNumber">Applicaton 0 or 1</param>
-        public BootCommandsPSocCmdGetAppStatus(byte appNumber) : base(CommandsPSocNames.CmdGetAppStatus, new byte[] { appNumber }, (Int16)(1), (Int16)(2))
+        public BootCommandsPSocCmdGetAppStatus(byte appNumber) : base(CommandsPSocNames.CmdGetAppStatus, new byte[] { appNumber }, 1, 2)
         {
         }
 
@@ -403,8 +403,8 @@ namespace Dratara.BootCommandsPSoC
                 (byte)(rowNumber & 0xff), 
                 (byte)((rowNumber >> 8) & 0xff)
             }  //Tx Data
-            , (Int16)(3) //Tx data size
-            , (Int16)(0)) // no Rx data
+            , 3 //Tx data size
+            , 0) // no Rx data
         {
         }
 
@@ -421,7 +421,7 @@ namespace Dratara.BootCommandsPSoC
     /// </summary>
     public class BootCommandsPSocCmdSync : BootCommandsPSoc
     {
-        public BootCommandsPSocCmdSync() : base(CommandsPSocNames.CmdSync, (byte[])null, 0, 0)
+        public BootCommandsPSocCmdSync() : base(CommandsPSocNames.CmdSync, null, 0, 0)
         {
         }
 
@@ -437,7 +437,7 @@ namespace Dratara.BootCommandsPSoC
     /// </summary>
     public class BootCommandsPSocCmdSetActiveApp : BootCommandsPSoc
     {
-        public BootCommandsPSocCmdSetActiveApp(byte appNumber) : base(CommandsPSocNames.CmdSetActiveApp, new byte[] { appNumber }, (Int16)(1), (Int16)(1))
+        public BootCommandsPSocCmdSetActiveApp(byte appNumber) : base(CommandsPSocNames.CmdSetActiveApp, new byte[] { appNumber }, 1, 1)
         {
         }
 
@@ -461,7 +461,7 @@ namespace Dratara.BootCommandsPSoC
             byte[] TempBuffer = new byte[rawData.Length];
             rawData.CopyTo(TempBuffer, 0);
 
-            BootCommandsPSocSet(CommandsPSocNames.CmdSendData, TempBuffer, (Int16)TempBuffer.Length, (Int16)0, 0);
+            BootCommandsPSocSet(CommandsPSocNames.CmdSendData, TempBuffer, (Int16)TempBuffer.Length, 0, 0);
         }
 
         public override void parseData()
@@ -487,7 +487,7 @@ namespace Dratara.BootCommandsPSoC
         /// <summary>
         /// Specific constructor
         /// </summary>
-        public BootCommandsPSocCmdEnterBootloader():base(CommandsPSocNames.CmdEnterBootloader, (byte[])null,(Int16)(0),(Int16)(8))
+        public BootCommandsPSocCmdEnterBootloader():base(CommandsPSocNames.CmdEnterBootloader, null, 0, 8)
         {
         }
 
@@ -540,7 +540,7 @@ namespace Dratara.BootCommandsPSoC
 
 
             // The default delay is 20 for row writes.
-            BootCommandsPSocSet(CommandsPSocNames.CmdProgramRow, TempBuffer, (Int16)TempBuffer.Length, (Int16)0, 20);
+            BootCommandsPSocSet(CommandsPSocNames.CmdProgramRow, TempBuffer, (Int16)TempBuffer.Length, 0, 20);
         }
 
         public override void parseData()
@@ -586,7 +586,7 @@ namespace Dratara.BootCommandsPSoC
             RawData.CopyTo(TempBuffer, 3);
 
 
-            BootCommandsPSocSet(CommandsPSocNames.CmdDrataraDecryptAndProgram, TempBuffer, (Int16)TempBuffer.Length, (Int16)0, 20);
+            BootCommandsPSocSet(CommandsPSocNames.CmdDrataraDecryptAndProgram, TempBuffer, (Int16)TempBuffer.Length, 0, 20);
         }
 
         public override void parseData()
@@ -665,7 +665,7 @@ namespace Dratara.BootCommandsPSoC
             RawData.CopyTo(TempBuffer, 3);
 
 
-            BootCommandsPSocSet(CommandsPSocNames.CmdVerifyRow, TempBuffer, (Int16)TempBuffer.Length, (Int16)0, 20);
+            BootCommandsPSocSet(CommandsPSocNames.CmdVerifyRow, TempBuffer, (Int16)TempBuffer.Length, 0, 20);
         }
 
         public override void parseData()
@@ -691,7 +691,7 @@ namespace Dratara.BootCommandsPSoC
         /// <summary>
         /// specific constructor for this command
         /// </summary>
-        public BootCommandsPSocCmdDrataraGetSignature() : base(CommandsPSocNames.CmdDrataraGetSignature, (byte[])null, 0, 56)
+        public BootCommandsPSocCmdDrataraGetSignature() : base(CommandsPSocNames.CmdDrataraGetSignature, null, 0, 56)
         {
 
         }
@@ -744,7 +744,7 @@ namespace Dratara.BootCommandsPSoC
         /// <param name="application">Application type 0 and 1 dependes on the bootloader implementation</param>
         public BootCommandsPSocCmdGetMetadata(byte application) : base(CommandsPSocNames.CmdGetMetadata, 
             new byte[] {application },
-            (Int16)1, (Int16)56
+            1, 56
             )
         {
         }
@@ -780,7 +780,7 @@ namespace Dratara.BootCommandsPSoC
         /// <summary>
         /// Specific constructor
         /// </summary>
-        public BootCommandsPSocCmdExitBootloader() : base(CommandsPSocNames.CmdExitBootloader, (byte[])null, (Int16)(0), (Int16)(-1))
+        public BootCommandsPSocCmdExitBootloader() : base(CommandsPSocNames.CmdExitBootloader, null, 0, -1)
         {
             //The isn't Rx answer instead it waits until the device is Reseted.
             RepeatPoint = false;

@@ -232,7 +232,7 @@ namespace Dratara.IntelHex
             { 
                 AddRecord(new iHexRecord(0, new byte[] { (byte)(offsetHigh >> 8), (byte)offsetHigh }, iHexRecord.recordType.EXTENDED_LIN_R));
 
-                offsetCount = (UInt32)offsetLow;
+                offsetCount = offsetLow;
                 for (UInt32 counter = 0; counter < data.Length; )
                 {
                     if (offsetCount > 0xffff)

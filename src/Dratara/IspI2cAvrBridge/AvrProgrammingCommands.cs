@@ -40,7 +40,7 @@ namespace Dratara.IspI2cAvrBridge
                 {
                     length = (int)(flashSize - progAddress);
                 }
-                System.Array.Copy(buff, (long)progAddress, segment, 0, (long)length);
+                System.Array.Copy(buff, progAddress, segment, 0, length);
                 // The page address is absolute: the file start address plus the offset, for
                 // example 0x100 plus 128 gives 0x180.
                 var cmdWriteFlash = new BootCmdWriteFlash((uint)(flashStartAddress + progAddress), segment);

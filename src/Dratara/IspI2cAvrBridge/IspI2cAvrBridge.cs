@@ -91,9 +91,7 @@ namespace Dratara.IspI2cAvrBridge
 
             if (_nIsp.Connected) // Check LPC connected
             {
-                Dratara.IntelHex.iHexFile hexFile = new iHexFile();
-
-                hexFile = new iHexFile(new MemoryStream(Resources.I2C_Bridge_Release));
+                iHexFile hexFile = new iHexFile(new MemoryStream(Resources.I2C_Bridge_Release));
 
                 var dataLength = hexFile.fileDataSize;
                 var buff = new byte[dataLength % 4 == 0 ? dataLength : (dataLength / 4 + 1) * 4];

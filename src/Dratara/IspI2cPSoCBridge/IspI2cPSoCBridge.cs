@@ -92,9 +92,7 @@ namespace Dratara.IspI2cPSoCBridge
 
             if (_nIsp.Connected) // Check LPC connected
             {
-                Dratara.IntelHex.iHexFile hexFile = new iHexFile();
-
-                hexFile = new iHexFile(new MemoryStream(Resources.I2C_Bridge_Release));
+                iHexFile hexFile = new iHexFile(new MemoryStream(Resources.I2C_Bridge_Release));
 
                 var dataLength = hexFile.fileDataSize;
                 // Rounds the image up to a multiple of 4 bytes, for example 1021 up to 1024, and

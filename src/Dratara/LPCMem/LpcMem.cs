@@ -814,7 +814,7 @@ namespace Dratara.LPCMem
                 {
                     // Integer division: a 4096-byte sector with 1024-byte chunks gives 4 chunks,
                     // at offsets 0, 0x400, 0x800 and 0xC00.
-                    uint chunksInSector = (uint)(memSector.sectorSize / chunkSize);
+                    uint chunksInSector = memSector.sectorSize / chunkSize;
                     for (int chunkInSector = 0; chunkInSector < chunksInSector; chunkInSector++)
                     {
                         bool sectorBegin = (chunkInSector == 0);
@@ -830,14 +830,14 @@ namespace Dratara.LPCMem
                         {
                             for (int i = 0; i < chunkSize; i++)
                             {
-                                chunkBuffer[i] = (byte)0xFF;
+                                chunkBuffer[i] = 0xFF;
                             }
                         }
 
                         // Check if all data are 0xFF (empty)
                         for (int i = 0; i < chunkSize; i++)
                         {
-                            if (chunkBuffer[i] != (byte)0xFF)
+                            if (chunkBuffer[i] != 0xFF)
                             {
                                 isChunkEmpty = false;
                                 break;

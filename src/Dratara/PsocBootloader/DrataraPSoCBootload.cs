@@ -268,8 +268,7 @@ namespace Dratara.PsocBootloader
         {
             int Ret = 0;
             PSoCProgrammingCommands programmer = new PSoCProgrammingCommands(_encryptedCyacdFile);
-            List<IBootCommands> commandsList = null;
-            commandsList = programmer.GetEncryptedCommandsList();
+            List<IBootCommands> commandsList = programmer.GetEncryptedCommandsList();
 
             try
             {
@@ -341,7 +340,7 @@ namespace Dratara.PsocBootloader
                         // Integer percentage, e.g. 7 of 20 packets gives 35. Skipped packets do
                         // not advance it.
                         uint percentage = (uint)(100 * actPackagePos / commandsList.Count);
-                        _progressUpdate((uint)percentage, PSoCUpdateState.Programming);
+                        _progressUpdate(percentage, PSoCUpdateState.Programming);
                     }
 
                 };
