@@ -274,7 +274,7 @@ namespace Dratara.CyacdFiles
         public string ToString(byte emptyVal = 0xff)
         {
             StringBuilder cyacdMessage = new StringBuilder();
-            bool EmptyL = false;
+            bool hasData = false;
 
             // A file built with the parameterless constructor has no header line.
             if (_cyacdHeader != null)
@@ -286,13 +286,13 @@ namespace Dratara.CyacdFiles
             {
                  // A record is written only if at least one byte differs from emptyVal, so rows
                  // that are all blank are dropped from the output.
-                 EmptyL = false;
+                 hasData = false;
                 foreach (byte b in cyacdRecord.data)
                 {
                     if (b != emptyVal)
-                        EmptyL = true;
+                        hasData = true;
                 }
-                if (EmptyL)
+                if (hasData)
                 {
                     cyacdMessage.AppendLine(cyacdRecord.ToString()); 
                 }

@@ -324,20 +324,20 @@ namespace Dratara.IntelHex
         public string ToString(byte emptyVal=0xff)
         {
             var outStr = new StringBuilder();
-            bool firstByteValid = false;
+            bool hasData = false;
 
             foreach (var record in _hexRecordList)
             {
-                firstByteValid = false;
+                hasData = false;
                 foreach (var data in record.data)
                 {
                     if (data != emptyVal)
                     {
-                        firstByteValid = true;
+                        hasData = true;
                         break;
                     }
                 }
-                if ((record.type != iHexRecord.recordType.DATA_R) || (firstByteValid))
+                if ((record.type != iHexRecord.recordType.DATA_R) || (hasData))
                 {
                     outStr.AppendLine(record.ToString());
                 }

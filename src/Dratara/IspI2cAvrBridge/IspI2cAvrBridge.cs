@@ -110,8 +110,8 @@ namespace Dratara.IspI2cAvrBridge
         /// </summary>
         public IspAnswer Deinit(){
 
-            var i2Cbridgedecnvalidate = new byte[]{0x55, 0x00, 0x00, 0x00};
-            _nIsp.ExecuteI2CBridge(i2Cbridgedecnvalidate, ref i2Cbridgedecnvalidate);
+            var i2cBridgeDeinitFrame = new byte[]{0x55, 0x00, 0x00, 0x00};
+            _nIsp.ExecuteI2CBridge(i2cBridgeDeinitFrame, ref i2cBridgeDeinitFrame);
             return _nIsp.Disconnect();
         }
 

@@ -58,9 +58,9 @@ namespace Dratara.IspI2cPSoCBridge
             List<IBootCommands> commandlist = null;
             if (_psocCodeCyacdFileInfo.Exists)
             {
-                using (var cyCacdFile = new CyacdFile(_psocCodeCyacdFileInfo))
+                using (var cyacdFile = new CyacdFile(_psocCodeCyacdFileInfo))
                 {
-                    var cmd = new PSoCProgrammingCommands(cyCacdFile);
+                    var cmd = new PSoCProgrammingCommands(cyacdFile);
                     commandlist = cmd.GetCommandsList();
                 }
             }

@@ -15,12 +15,12 @@ namespace Dratara.XML
 
             try
             {
-                XmlSerializer s1 = new XmlSerializer(typeof(T));
+                XmlSerializer serializer = new XmlSerializer(typeof(T));
 
                 // The reader is closed even when the XML does not deserialize.
-                using (TextReader r1 = new StreamReader(FileName))
+                using (TextReader reader = new StreamReader(FileName))
                 {
-                    ReturnValue = (T)s1.Deserialize(r1);
+                    ReturnValue = (T)serializer.Deserialize(reader);
                 }
             }
             catch (FileNotFoundException)
@@ -43,17 +43,17 @@ namespace Dratara.XML
             try
             {
                 // Empty namespace
-                XmlSerializerNamespaces n1 = new XmlSerializerNamespaces();
+                XmlSerializerNamespaces namespaces = new XmlSerializerNamespaces();
                 // An empty prefix and namespace keep the xsi/xsd declarations off the root
                 // element.
-                n1.Add("", "");
+                namespaces.Add("", "");
 
-                XmlSerializer s1 = new XmlSerializer(typeof(T));
+                XmlSerializer serializer = new XmlSerializer(typeof(T));
                 // An existing file is overwritten. The writer is closed even when serializing
                 // fails.
-                using (TextWriter w1 = new StreamWriter(FileName))
+                using (TextWriter writer = new StreamWriter(FileName))
                 {
-                    s1.Serialize(w1, this, n1);
+                    serializer.Serialize(writer, this, namespaces);
                 }
             }
             catch
