@@ -642,8 +642,6 @@ namespace Dratara.NxpIsp
         /// <param name="data">data to be written to the ram at address</param>
         private IspAnswer loadDataToRam(uint address, byte[] data)
         {
-            IspAnswer ans = new IspAnswer();
-
             // The length is rounded up to a multiple of 4 with zero bytes. For example, 10 bytes
             // become 12, while 8 stays 8.
             byte[] ram_data = new byte[data.Length % 4 == 0 ? data.Length : (data.Length / 4 + 1) * 4];
