@@ -136,30 +136,10 @@ namespace Dratara.IntelHex
                         if (temp.Length != 0)
                         {
                             iHexRecord record = new iHexRecord(temp);
-                            switch (record.type)
+                            TrackDataExtent(record);
+                            if (record.type == iHexRecord.recordType.EOF_R)
                             {
-                                case iHexRecord.recordType.DATA_R :
-                                    // Addresses combine the upper 16 bits from the latest extended
-                                    // linear record with the 16-bit record offset, for example
-                                    // 0x0001 and 0x2000 give 0x00012000.
-                                    if (_dataStartAddress > dataHighAddress + record.offset)
-                                    {
-                                        _dataStartAddress = dataHighAddress + record.offset;
-                                    }
-                                    if (_dataEndAddress < dataHighAddress + record.offset + record.size)
-                                    {
-                                        _dataEndAddress = dataHighAddress + record.offset + record.size;
-                                    }
-                                    break;
-                                case iHexRecord.recordType.EOF_R :
-                                    finished=true;
-                                    break;
-                                case iHexRecord.recordType.EXTENDED_LIN_R :
-                                    dataHighAddress = ((uint)record.data[0] << 24) + ((uint)record.data[1] << 16);
-                                    break;
-                                case iHexRecord.recordType.START_LIN_R:
-                                default:
-                                    break;
+                                finished=true;
                             }
                             _hexRecordList.AddLast(record);
 
@@ -285,35 +265,46 @@ namespace Dratara.IntelHex
             try
             {
                 _hexRecordList.AddBefore(_hexRecordList.Last, record);
-
-                switch (record.type)
-                {
-                    case iHexRecord.recordType.DATA_R:
-                        if (_dataStartAddress > dataHighAddress + record.offset)
-                        {
-                            _dataStartAddress = dataHighAddress + record.offset;
-                        }
-                        // The size runs from the lowest start to the furthest data end, so a
-                        // record before the start keeps the data after it.
-                        if (_dataEndAddress < dataHighAddress + record.offset + record.size)
-                        {
-                            _dataEndAddress = dataHighAddress + record.offset + record.size;
-                        }
-                        _datasize = _dataEndAddress - _dataStartAddress;
-                        break;
-                    case iHexRecord.recordType.EXTENDED_LIN_R:
-                        dataHighAddress = ((uint)record.data[0] << 24) + ((uint)record.data[1] << 16);
-                        break;
-                    case iHexRecord.recordType.START_LIN_R:
-                    default:
-                        break;
-                }
+                TrackDataExtent(record);
             }
             catch (Exception ex)
             {
                 throw new iHexException("Unable to add record to the iHex file", ex);
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Widens the data extent by a data record and takes the upper address bits from an
+        /// extended linear address record; reading and AddRecord both go through here.
+        /// </summary>
+        private void TrackDataExtent(iHexRecord record)
+        {
+            switch (record.type)
+            {
+                case iHexRecord.recordType.DATA_R:
+                    // Addresses combine the upper 16 bits from the latest extended linear
+                    // record with the 16-bit record offset, for example 0x0001 and 0x2000
+                    // give 0x00012000.
+                    if (_dataStartAddress > dataHighAddress + record.offset)
+                    {
+                        _dataStartAddress = dataHighAddress + record.offset;
+                    }
+                    // The size runs from the lowest start to the furthest data end, so a
+                    // record before the start keeps the data after it.
+                    if (_dataEndAddress < dataHighAddress + record.offset + record.size)
+                    {
+                        _dataEndAddress = dataHighAddress + record.offset + record.size;
+                    }
+                    _datasize = _dataEndAddress - _dataStartAddress;
+                    break;
+                case iHexRecord.recordType.EXTENDED_LIN_R:
+                    dataHighAddress = ((uint)record.data[0] << 24) + ((uint)record.data[1] << 16);
+                    break;
+                case iHexRecord.recordType.START_LIN_R:
+                default:
+                    break;
+            }
         }
 
         /// <summary>
